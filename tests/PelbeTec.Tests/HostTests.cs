@@ -74,18 +74,12 @@ namespace PelbeTec.Tests
         }
 
         [Theory]
-        [InlineData("", "No message received")]
-        [InlineData("{\"action\":\"machine_id\"}", "Unexpected end of stream")]
-        [InlineData("{\"action\":\"other\"}", "")]
-        public void GivesNoReplyToOtherOrBrokenMessages(string json, string error)
+        [InlineData("{\"action\":\"machine_id\"}", 0, "No message received")]
+        [InlineData("{\"action\":\"machine_id\"}", 10, "Unexpected end of stream")]
+        [InlineData("{\"action\":\"other\"}", int.MaxValue, "")]
+        public void GivesNoReplyToOtherOrBrokenMessages(string json, int bytesSent, string error)
         {
-            byte[] input = json == "" ? new byte[0] : Frame(json);
-            if (error != "")
-            {
-                input = input.Take(input.Length - 5).ToArray();
-            }
-
-            var (output, errorText, _) = Run(input);
+            var (output, errorText, _) = Run(Frame(json).Take(bytesSent).ToArray());
 
             Assert.Empty(output);
             Assert.Contains(error, errorText);
