@@ -43,10 +43,20 @@ namespace PelbeTec
             // Send writes.
             byte[] lengthBytes = new byte[4];
 
-            int read = stream.Read(
-                lengthBytes,
-                0,
-                4);
+            int read = 0;
+            int prefixRead;
+
+            // The prefix too may arrive in parts, so reading goes on until four bytes or the end.
+            do
+            {
+                prefixRead = stream.Read(
+                    lengthBytes,
+                    read,
+                    4 - read);
+
+                read += prefixRead;
+            }
+            while (prefixRead > 0 && read < 4);
 
             if (read != 4)
             {
@@ -83,10 +93,11 @@ namespace PelbeTec
             string jsonString =
                 Encoding.UTF8.GetString(jsonBytes);
 
-            var doc =
+            using var doc =
                 JsonDocument.Parse(jsonString);
 
-            return doc.RootElement;
+            // Clone keeps the element readable after the document returns its pooled buffers.
+            return doc.RootElement.Clone();
         }
     }
 }
